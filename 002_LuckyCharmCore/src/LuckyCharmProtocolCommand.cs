@@ -1,0 +1,14 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace LuckyCharm.Core;
+
+/// <summary>
+/// Commands for showing, hiding or blessing the charm.
+/// </summary>
+public enum LuckyCharmProtocolCommand
+{
+    Show,
+    Hide,
+    Bless
+}
