@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
@@ -86,6 +87,9 @@ public sealed class App : Application
         // and ends only through an explicit Shutdown.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
         model = new Model();
+        // The saved setting decides whether sounds play from the start, not only once the box is
+        // clicked.
+        Chime.Enabled = model.Sound;
         license = new Licensing();
         updates = new Updates(license.Config.website, Model.DirectoryPath);
         // An empty link means "an update is ready to install" and any other text is a page to

@@ -61,7 +61,7 @@ public static class Catalog
     /// Only two-element entries become drawers. OrderBy is stable, so "Personal" moves to the end
     /// and the others keep their order.
     /// </summary>
-    public static List<(string Collection, string Name)> Drawers =>
+    public static List<(string id, string label)> Drawers =>
         Current.collections.Where(c => c.Count == 2)
                .Select(c => (c[0], c[1]))
                .OrderBy(c => c.Item1 == "Personal").ToList();

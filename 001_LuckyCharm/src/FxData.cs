@@ -123,7 +123,7 @@ public static class FxData
 
     /// Anything unusable inside a palette reads as white; an empty palette
     /// keeps the effect's built-in colors.
-    public static uint[] Colors(JsonElement? o, string key, uint[] otherwise)
+    public static uint[]? Colors(JsonElement? o, string key, uint[]? otherwise = null)
     {
         return Has(o, key, out var v) && v.ValueKind == JsonValueKind.Array && v.GetArrayLength() > 0
             ? [.. v.EnumerateArray().Select(c => Color(c, 0xFFFFFF))]

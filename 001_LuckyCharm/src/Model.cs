@@ -24,7 +24,7 @@ public sealed class Model
     /// The built-in cord styles come first, followed by any the catalogue adds; Sanitize accepts
     /// both kinds.
     /// </summary>
-    public static (string Id, string Name)[] Cords => CordStyles.Zip(CordStyleNames).Concat((LuckyCharm.Catalog.Current.cords ?? []).Select(c => (c.id, c.name))).ToArray();
+    public static (string id, string label)[] Cords => CordStyles.Zip(CordStyleNames).Concat((LuckyCharm.Catalog.Current.cords ?? []).Select(c => (c.id, c.name))).ToArray();
 
     public List<Preset> Presets { get; private set; } = [];
 
@@ -260,22 +260,23 @@ public sealed class Model
     public Design Sanitize(Design d)
     {
         // The checks work on a copy, so the design the caller passed in is never changed.
-        var copy = d with { };
-        copy.Charm = Catalog.Any(c => c.id == d.Charm) ? d.Charm : "nazar";
-        copy.Cord = Colors.Contains(d.Cord) ? d.Cord : Colors[0];
-        copy.CordStyle = CordStyles.Contains(d.CordStyle) || LuckyCharm.Catalog.Cord(d.CordStyle) is not null ? d.CordStyle : "silk";
-        copy.Size = double.IsFinite(d.Size) ? Math.Clamp(d.Size, 90, 190) : 148;
-        copy.Length = double.IsFinite(d.Length) ? Math.Clamp(d.Length, 140, 380) : 248;
-        // The tag is cut by text element rather than by char, so an emoji made of several code
-        // points still counts as one of the 3.
-        copy.Tag = string.Concat(StringInfo.GetTextElementEnumerator(d.Tag ?? "").AsElements().Take(3));
-        // A photo must be a GUID, which is how ImportPhoto names its files.
-        copy.Photo = Guid.TryParse(d.Photo, out _) ? d.Photo : null;
-        copy.Shape = new[] { "round", "heart", "cutout" }.Contains(d.Shape) ? d.Shape! : "round";
-        copy.Zoom = double.IsFinite(d.Zoom) ? Math.Clamp(d.Zoom, 1, 3) : 1;
-        copy.CropX = double.IsFinite(d.CropX) ? Math.Clamp(d.CropX, 0, 1) : 0.5;
-        copy.CropY = double.IsFinite(d.CropY) ? Math.Clamp(d.CropY, 0, 1) : 0.5;
-        return copy;
+        return d with
+        {
+            Charm = Catalog.Any(c => c.id == d.Charm) ? d.Charm : "nazar",
+            Cord = Colors.Contains(d.Cord) ? d.Cord : Colors[0],
+            CordStyle = CordStyles.Contains(d.CordStyle) || LuckyCharm.Catalog.Cord(d.CordStyle) is not null ? d.CordStyle : "silk",
+            Size = double.IsFinite(d.Size) ? Math.Clamp(d.Size, 90, 190) : 148,
+            Length = double.IsFinite(d.Length) ? Math.Clamp(d.Length, 140, 380) : 248,
+            // The tag is cut by text element rather than by char, so an emoji made of several code
+            // points still counts as one of the 3.
+            Tag = string.Concat(StringInfo.GetTextElementEnumerator(d.Tag ?? "").AsElements().Take(3)),
+            // A photo must be a GUID, which is how ImportPhoto names its files.
+            Photo = Guid.TryParse(d.Photo, out _) ? d.Photo : null,
+            Shape = new[] { "round", "heart", "cutout" }.Contains(d.Shape) ? d.Shape! : "round",
+            Zoom = double.IsFinite(d.Zoom) ? Math.Clamp(d.Zoom, 1, 3) : 1,
+            CropX = double.IsFinite(d.CropX) ? Math.Clamp(d.CropX, 0, 1) : 0.5,
+            CropY = double.IsFinite(d.CropY) ? Math.Clamp(d.CropY, 0, 1) : 0.5,
+        };
     }
 }
 
