@@ -180,7 +180,8 @@ public sealed class Desktop : IDisposable
     }
 
     /// <summary>
-    /// Runs the charm's ticker, and the halo's alongside it until the charm and its effects rest.
+    /// Runs the charm's ticker, and the halo's alongside it until the charm comes to rest. Effects
+    /// that go on playing keep only the charm's ticker running, since they move no part of the halo.
     /// </summary>
     void Wake()
     {
@@ -193,7 +194,7 @@ public sealed class Desktop : IDisposable
     void Frame(object? sender, EventArgs e)
     {
         // The halo follows a moving charm ten times a second, and once more where it comes to rest.
-        var rest = visual.Physics.Settled && !visual.Fx.Busy;
+        var rest = visual.Physics.Settled;
         if (rest || Environment.TickCount64 - haloAt >= 100) Halo();
         if (!rest) return;
         ticking = false;
