@@ -102,7 +102,7 @@ public class FxDataTests
         Assert.NotNull(FxData.Obj(o, "o"));
         Assert.Null(FxData.Obj(o, "a"));
         // A non-number inside an array reads as 0, so positions stay aligned.
-        Assert.Equal([1, 0, 4], FxData.Floats(o, "a"));
+        Assert.Equal([1, 0, 4], FxData.Floats(o, "a")!);
         Assert.Null(FxData.Floats(o, "n"));
     }
 
@@ -131,10 +131,10 @@ public class FxDataTests
         Assert.Equal(1u, FxData.Color(o, "bad", 1));
         Assert.Equal(1u, FxData.Color(o, "Gold", 1));
         Assert.Equal(1u, FxData.Color(o, "missing", 1));
-        Assert.Equal([0xFF4D4Du, 0xFFFFFFu, 0xFFFFFFu], FxData.Colors(o, "pal"));
+        Assert.Equal([0xFF4D4Du, 0xFFFFFFu, 0xFFFFFFu], FxData.Colors(o, "pal")!);
         // An empty or missing palette keeps the caller's own colours, null unless it gives some.
         Assert.Null(FxData.Colors(o, "empty"));
-        Assert.Equal([7u], FxData.Colors(o, "missing", [7u]));
+        Assert.Equal([7u], FxData.Colors(o, "missing", [7u])!);
     }
 
     [Fact]
