@@ -72,11 +72,8 @@ public sealed class Desktop : IDisposable
         window.Show();
         // Laid out now, so the charm is hung, at the Screen position it has now, before it drops in.
         window.UpdateLayout();
-        visual.Physics.AnchorX = visual.ActualWidth * model.Anchor;
-        visual.Configure();
+        Changed();
         if (SystemParameters.ClientAreaAnimation) visual.Physics.DropIn();
-        else visual.Physics.Settle();
-        Wake();
     }
 
     /// <summary>
@@ -88,8 +85,7 @@ public sealed class Desktop : IDisposable
         if (!window.IsVisible) return;
         visual.Physics.AnchorX = visual.ActualWidth * model.Anchor;
         visual.Configure();
-        if (!SystemParameters.ClientAreaAnimation) visual.Physics.Settle();
-        Wake();
+        Motion();
     }
 
     public void Toggle()
@@ -118,8 +114,7 @@ public sealed class Desktop : IDisposable
         if (charm == "daruma") model.DarumaEyes = (model.DarumaEyes + 1) % 3;
         if (charm == "drishtiBommai") model.ColorCycle = (model.ColorCycle + 1) % 7;
         model.Save();
-        if (!SystemParameters.ClientAreaAnimation) visual.Physics.Settle();
-        Wake();
+        Motion();
     }
 
     /// <summary>
@@ -175,7 +170,15 @@ public sealed class Desktop : IDisposable
         var p = e.GetPosition(visual);
         // A quick click is a poke, as in the previews.
         if (Environment.TickCount64 - pressTime < 260 && (p - press).Length < 6) physics.Poke(p.X, p.Y);
-        if (!SystemParameters.ClientAreaAnimation) physics.Settle();
+        Motion();
+    }
+
+    /// <summary>
+    /// Motion follows the Windows animation setting: without it the charm comes to rest at once.
+    /// </summary>
+    void Motion()
+    {
+        if (!SystemParameters.ClientAreaAnimation) visual.Physics.Settle();
         Wake();
     }
 
