@@ -78,22 +78,23 @@ public sealed class Desktop : IDisposable
 
     /// <summary>
     /// A new design or Screen position from any page. CharmVisual re-hangs only on a new frame
-    /// size, so the anchor is moved here and the charm follows it.
+    /// size, so the anchor is moved here and the charm follows it. A charm shown or hidden goes
+    /// through Update, which configures a fresh showing itself.
     /// </summary>
     void Changed()
     {
+        if (Showing != window.IsVisible)
+        {
+            Update();
+            return;
+        }
         if (!window.IsVisible) return;
         visual.Physics.AnchorX = visual.ActualWidth * model.Anchor;
         visual.Configure();
         Motion();
     }
 
-    public void Toggle()
-    {
-        model.Visible = !model.Visible;
-        model.Save();
-        Update();
-    }
+    public void Toggle() => model.ShowCharm(!model.Visible);
 
     /// <summary>
     /// The worn charm's ritual: its effects, the swing unless the effects acted without asking for

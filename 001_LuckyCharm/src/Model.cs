@@ -163,6 +163,13 @@ public sealed class Model
         Changed?.Invoke();
     }
 
+    public void ShowCharm(bool visible)
+    {
+        Visible = visible;
+        Save();
+        Changed?.Invoke();
+    }
+
     public void UndoLast()
     {
         if (Undo is null)
