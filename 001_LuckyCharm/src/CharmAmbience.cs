@@ -917,7 +917,7 @@ public sealed class CharmAmbience
 			var col = FxData.Color(swarm, "color", s.Snow is not null ? 0xFFFFFFu : 0xD7FF6Eu);
 			var c = FxData.Point(swarm, "c", 0.5, 0.5);
 			var rx = FxData.F(swarm, "rx", 0.2) * w;
-			var ry = FxData.F(swarm, "ry", 0.13) * art.Height;
+			var ry = FxData.F(swarm, "ry", 0.2) * art.Height;
 			// The clip's width scales with the absolute value of turn and is never allowed to
 			// reach zero, since a zero-width ellipse would hide everything.
 			dc.PushClip(new EllipseGeometry(new Point(Bx(art, c[0], turn), By(art, c[1])), System.Math.Max(0.01, rx * System.Math.Abs(turn)), ry));

@@ -214,13 +214,13 @@ namespace LuckyCharm
 
         static readonly ConditionalWeakTable<BitmapSource, BitmapSource> shadows = new();
 
-        /// The shadow under the body: the front layer's alpha, padded by ShadowPad on every side, box-blurred
+        /// The shadow under the body: the back layer's alpha (every opaque pixel), padded by ShadowPad on every side, box-blurred
         /// three times over and drawn at 30% strength. Built once per image.
         public static BitmapSource Shadow(BitmapSource image)
         {
             if (shadows.TryGetValue(image, out var done)) return done;
             var layers = Layers(image);
-            var flat = layers[layers.Length - 1];
+            var flat = layers[0];
             int w = flat.PixelWidth, h = flat.PixelHeight, pad = ShadowPad;
             int w2 = w + 2 * pad, h2 = h + 2 * pad;
             var src = new byte[w * h * 4];

@@ -527,7 +527,7 @@ public sealed class FxShow
         // Either aimed to reach a height (as far as the room above allows), or launched at a set upward speed.
         var (vy, life) = e.Height > 0
                        ? Aim(p[0], p[1], e.Height * Puff.R(0.9, 1.05), e.Gravity, e.Drag)
-                       : (-e.VyUp, 0.0);
+                       : (e.VyUp, 0.0);
         var f = ArtPoint(p[0], p[1]);
         var s = Add(Kind.Star, f.X, f.Y,
                     Puff.R(e.VxR.A, e.VxR.B) * k, -vy * k, life + e.LifeAdd, e.R * k, e.Col, e.Drag, e.Gravity * k);

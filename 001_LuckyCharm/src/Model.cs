@@ -238,7 +238,7 @@ public sealed class Model
                 // before the rotation.
                 if (orientation is 2 or 4 or 5 or 7)
                     turn.Children.Add(new System.Windows.Media.ScaleTransform(-1, 1));
-                var quarters = orientation switch { 3 or 4 => 180, 5 or 6 => 90, 7 or 8 => 270, _ => 0 };
+                var quarters = orientation switch { 3 or 4 => 180, 6 or 7 => 90, 5 or 8 => 270, _ => 0 };
                 if (quarters != 0)
                     turn.Children.Add(new System.Windows.Media.RotateTransform(quarters));
                 if (turn.Children.Count > 0)

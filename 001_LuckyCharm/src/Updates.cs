@@ -157,7 +157,7 @@ public sealed class Updates
             File.WriteAllText(path, value);
             return true;
         }
-        catch (IOException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             // A store that cannot be read or written suppresses the notification rather than
             // repeating it every check.

@@ -45,7 +45,7 @@ namespace LuckyCharm
         };
 
         // Times of the backfire pops.
-        private static readonly double[] pops = { 0.8, 0.93, 1.7, 1.08, 1.84 };
+        private static readonly double[] pops = { 0.8, 0.93, 1.08, 1.7, 1.84 };
 
         private const double Length = 2.9;
 

@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 using LuckyCharm;
 using LuckyCharm.Core;
@@ -158,5 +159,15 @@ public class UpdatesTests
     public void IsNewerComparesMajorMinorAndBuildOnly(string version, string current, bool newer)
     {
         Assert.Equal(newer, Updates.IsNewer(version, Version.Parse(current)));
+    }
+
+    [Fact]
+    public void AStoreThatCannotBeWrittenSuppressesTheNotification()
+    {
+        // A folder stands where the file should be, so writing it is refused as in a read-only store.
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(dir, "seen-news.txt"));
+        var first = typeof(Updates).GetMethod("First", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        Assert.False((bool)first.Invoke(new Updates("", dir), ["seen-news.txt", "news-1"])!);
     }
 }
