@@ -225,13 +225,13 @@ public sealed class CharmVisual : FrameworkElement
                 Math.Max(1, (int)visible), Math.Max(1, (int)visible)));
             source.Freeze();
 
-            var image_bounds = new Rect(0, 0, 512, 512);
-            var clip = Frame(design.Shape, image_bounds);
+            var imageBounds = new Rect(0, 0, 512, 512);
+            var clip = Frame(design.Shape, imageBounds);
             var writer = new DrawingVisual();
             using (var dc = writer.RenderOpen())
             {
                 if (clip is not null) dc.PushClip(clip);
-                dc.DrawImage(source, image_bounds);
+                dc.DrawImage(source, imageBounds);
                 if (clip is not null) dc.Pop();
             }
             var rendered = new RenderTargetBitmap(512, 512, 96, 96, PixelFormats.Pbgra32);
@@ -319,18 +319,20 @@ public sealed class CharmVisual : FrameworkElement
         if (penKey != (design.CordStyle, design.Cord))
         {
             penKey = (design.CordStyle, design.Cord);
+            // Dash lengths are in pen widths: the chain's beads sit 7.5 px apart, and the kalava's
+            // gold twist runs 2.5 px on and 5.5 px off.
             pens = design.CordStyle switch
             {
                 "chain" =>
                 [
                     Stroke(Rgb(138, 106, 42), 1.2),
-                    Stroke(Rgb(156, 122, 53), 5.4, 0.02, 1.3888888888888888),
+                    Stroke(Rgb(156, 122, 53), 5.4, 0.02, 7.5 / 5.4),
                     Stroke(Rgb(239, 210, 138), 3, 0.03, 2.5),
                 ],
                 "kalava" =>
                 [
                     Stroke(Rgb(158, 31, 24), 3.4),
-                    Stroke(Rgb(231, 182, 35), 3.4, 0.7352941176470589, 1.6176470588235294),
+                    Stroke(Rgb(231, 182, 35), 3.4, 2.5 / 3.4, 5.5 / 3.4),
                     Stroke(Rgb(255, 255, 255, 64), 0.8),
                 ],
                 "leather" =>
@@ -365,10 +367,10 @@ public sealed class CharmVisual : FrameworkElement
         var (thread, bead, sheen, spacer) = beadPens;
         dc.DrawGeometry(null, thread, rope);
         var art = BeadArt(cord);
-        double diameter = cord.bead, span2 = cord.bead + cord.gap;
+        double diameter = cord.bead, pitch = cord.bead + cord.gap;
 
         // Points along the flattened rope.
-        double travelled = 0, next = span2 / 2;
+        double travelled = 0, next = pitch / 2;
         var points = new List<Point>();
         foreach (var figure in rope.GetFlattenedPathGeometry().Figures)
         {
@@ -387,10 +389,10 @@ public sealed class CharmVisual : FrameworkElement
                 var at = p + (points[i] - p) * ((next - travelled) / length);
 
                 // Beads sit every half pitch when spacers exist; the step index (next -
-                // span2/2)/(span2/2) alternates bead and spacer, so odd steps draw a 1.5 radius
-                // spacer. Example: span2 = 10 puts positions at 5, 10, 15, giving steps 0, 1, 2:
+                // pitch/2)/(pitch/2) alternates bead and spacer, so odd steps draw a 1.5 radius
+                // spacer. Example: pitch = 10 puts positions at 5, 10, 15, giving steps 0, 1, 2:
                 // bead, spacer, bead.
-                if (spacer is not null && (int)Math.Round((next - span2 / 2) / (span2 / 2)) % 2 == 1)
+                if (spacer is not null && (int)Math.Round((next - pitch / 2) / (pitch / 2)) % 2 == 1)
                     dc.DrawEllipse(spacer, null, at, 1.5, 1.5);
                 else if (art is not null)
                 {
@@ -405,14 +407,14 @@ public sealed class CharmVisual : FrameworkElement
                 }
                 // With spacers each step is half a pitch, so beads still land a full pitch apart
                 // with a spacer between.
-                next += spacer is null ? span2 : span2 / 2;
+                next += spacer is null ? pitch : pitch / 2;
             }
             travelled += length;
         }
     }
 
     static readonly Dictionary<string, BitmapSource> beadArt = [];
-    (Pen thread, Brush fallback, Brush bead, Brush? spacer) beadPens;
+    (Pen thread, Brush bead, Brush sheen, Brush? spacer) beadPens;
     string? beadKey;
 
     static BitmapSource? BeadArt(BeadCord cord)
@@ -475,19 +477,19 @@ public sealed class CharmVisual : FrameworkElement
 
         double yaw = Math.Cos(Physics.Yaw);
         double offset = Math.Sin(Physics.Yaw);
-        double thickness = 0.06 * s / parts.Length;
+        double thickness = Depth.HalfDepth * s / parts.Length;
 
         // Soft shadow, offset below the charm and squeezed with the turn.
-        var umbrae = Depth.Shadow(image);
-        // The shadow picture has a 40 px margin in layer pixels, scaled here to the art's drawn
+        var shadow = Depth.Shadow(image);
+        // The shadow picture has a ShadowPad margin in layer pixels, scaled here to the art's drawn
         // width.
-        double umbra = 40 * artRect.Width / parts[^1].PixelWidth;
+        double margin = Depth.ShadowPad * artRect.Width / parts[^1].PixelWidth;
         dc.PushTransform(new TranslateTransform(cx + 3, cy + 9));
         dc.PushTransform(new RotateTransform(Physics.Angle * 180 / Math.PI));
         // The shadow narrows with the turn but never below a fifth, so it doesn't vanish edge-on.
         dc.PushTransform(new ScaleTransform(Math.Max(Math.Abs(yaw), 0.2), 1));
-        dc.DrawImage(umbrae, new Rect(artRect.X - umbra, artRect.Y - umbra,
-            artRect.Width + 2 * umbra, artRect.Height + 2 * umbra));
+        dc.DrawImage(shadow, new Rect(artRect.X - margin, artRect.Y - margin,
+            artRect.Width + 2 * margin, artRect.Height + 2 * margin));
         dc.Pop(); dc.Pop(); dc.Pop();
 
         dc.PushTransform(new TranslateTransform(cx, cy));
@@ -551,8 +553,8 @@ public sealed class CharmVisual : FrameworkElement
                 DrawText(dc, design.Tag, tag.X + 5, tag.Y + 4, 11, Brushes.Black);
             }
         }
-        // These three pops close the translate and rotate at 450–451 and the yaw matrix at 460;
-        // the opacity masks were already popped.
+        // These three pops close the translate, the rotate and the yaw matrix; the opacity masks
+        // were already popped.
         dc.Pop(); dc.Pop(); dc.Pop();
     }
 

@@ -113,7 +113,7 @@ namespace LuckyCharm
             var layers = Layers(image);
             int w = layers[0].PixelWidth, h = layers[0].PixelHeight;
             double theta = turn * 2 * Math.PI / Turns;
-            double turn_ = Math.Cos(theta), slip = Math.Sin(theta);
+            double squeeze = Math.Cos(theta), slip = Math.Sin(theta);
             // Depth step per layer. At a 384 side this is 0.06 × 384 / 12 = 1.92 px.
             double pitch = HalfDepth * Math.Max(w, h) / Levels;
             // Extra copies per layer keep the slide between successive copies at 0.5 px or less,
@@ -121,8 +121,8 @@ namespace LuckyCharm
             int extra    = Math.Max(1, (int)Math.Ceiling(pitch * Math.Abs(slip) / 0.5));
             double lean  = Levels * pitch * Math.Abs(slip) + 2;
             double pivot = hookX * w;
-            double left  = Math.Min(-turn_ * pivot, turn_ * (w - pivot)) - lean;
-            int fit      = Math.Max(1, (int)Math.Ceiling(Math.Abs(turn_) * w + 2 * lean));
+            double left  = Math.Min(-squeeze * pivot, squeeze * (w - pivot)) - lean;
+            int fit      = Math.Max(1, (int)Math.Ceiling(Math.Abs(squeeze) * w + 2 * lean));
             var order = new System.Collections.Generic.List<(int Layer, double Rise)>();
             for (int k = 0; k < Levels; k++)
                 for (int s = 1; s <= extra; s++)
@@ -134,14 +134,14 @@ namespace LuckyCharm
                 }
             // Copies are drawn far side first. Past a quarter turn cos is negative, which reverses
             // the order.
-            order.Sort((p, q) => (p.Rise * turn_).CompareTo(q.Rise * turn_));
+            order.Sort((p, q) => (p.Rise * squeeze).CompareTo(q.Rise * squeeze));
             var vis = new DrawingVisual();
             using (var dc = vis.RenderOpen())
                 foreach (var (k, rise) in order)
                 {
                     // This squeezes x by cos around the pivot, slides by depth × sin, and shifts
                     // by -left so the result starts at x = 0.
-                    dc.PushTransform(new MatrixTransform(turn_, 0, 0, 1, -left - turn_ * pivot + rise * slip, 0));
+                    dc.PushTransform(new MatrixTransform(squeeze, 0, 0, 1, -left - squeeze * pivot + rise * slip, 0));
                     dc.DrawImage(layers[k], new Rect(0, 0, w, h));
                     dc.Pop();
                 }
@@ -195,20 +195,20 @@ namespace LuckyCharm
 
         public static double HookX(byte[] alpha, int w, int h)
         {
-            // A row counts when any pixel has alpha above ShadowPad, which is 40 here.
+            // A row counts when any pixel has alpha above 40.
             int top = h, bottom = -1;
             for (int y = 0; y < h; y++)
             {
                 for (int x = 0; x < w; x++)
-                    if (alpha[y * w + x] > ShadowPad) { top = Math.Min(top, y); bottom = y; break; }
+                    if (alpha[y * w + x] > 40) { top = Math.Min(top, y); bottom = y; break; }
             }
             // A fully transparent image puts the hook in the middle.
             if (bottom < 0) return 0.5;
             double sum = 0, weight = 0;
             // The band is the top 6% of the silhouette's height, at least one row.
-            for (int y = top; y < top + Math.Max(1, (int)Math.Round((bottom + 1 - top) * HalfDepth)); y++)
+            for (int y = top; y < top + Math.Max(1, (int)Math.Round((bottom + 1 - top) * 0.06)); y++)
                 for (int x = 0; x < w; x++)
-                    if (alpha[y * w + x] > ShadowPad) { sum += (x + 0.5) * alpha[y * w + x]; weight += alpha[y * w + x]; }
+                    if (alpha[y * w + x] > 40) { sum += (x + 0.5) * alpha[y * w + x]; weight += alpha[y * w + x]; }
             return weight > 0 ? sum / weight / w : 0.5;
         }
 
