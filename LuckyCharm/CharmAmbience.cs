@@ -83,13 +83,13 @@ public sealed class CharmAmbience
 				Glows = FxData.Grid(fx, "glows"),
 				GlowColor = FxData.Color(fx, "glowColor", 0xFFD696u),
 				GlowPulse = FxData.Bool(fx, "glowPulse"),
-				Steam = nv(FxData.Floats(fx, "steam"), 5),
+				Steam = AtLeast(FxData.Floats(fx, "steam"), 5),
 				Incense = FxData.Grid(fx, "incense"),
-				Drip = nv(FxData.Floats(fx, "drip"), 3),
-				Sand = nv(FxData.Floats(fx, "sand"), 3),
+				Drip = AtLeast(FxData.Floats(fx, "drip"), 3),
+				Sand = AtLeast(FxData.Floats(fx, "sand"), 3),
 				SandColor = FxData.Color(fx, "sandColor", 0xE6C896u),
-				Beam = nv(FxData.Floats(fx, "beam"), 2),
-				Burner = nv(FxData.Floats(fx, "burner"), 2),
+				Beam = AtLeast(FxData.Floats(fx, "beam"), 2),
+				Burner = AtLeast(FxData.Floats(fx, "burner"), 2),
 				Ritual = FxData.Str(fx, "tap"),
 				Vehicle = VehicleRev.Of(FxData.Obj(fx, "rev")),
 				Twinkle = FxData.Obj(fx, "twinkle"),
@@ -117,7 +117,7 @@ public sealed class CharmAmbience
 		}
 
 		// An array of at least n numbers, else null.
-		internal static double[] nv(double[] a, int n) => a is not null && a.Length >= n ? a : null;
+		internal static double[] AtLeast(double[] a, int n) => a is not null && a.Length >= n ? a : null;
 	}
 	// --- particle bookkeeping for things that drift or fall --------------------------------
 
@@ -130,7 +130,7 @@ public sealed class CharmAmbience
 
 	public void SetCharm(JsonElement? fx)
 	{
-		// Keyed by the role's own text - a reload that names the same role keeps what is mid-flight.
+		// Keyed by the fx node's own text - a reload that names the same effects keeps what is mid-flight.
 		var key = fx?.GetRawText();
 		// Only a key that matches and a spec that parsed keep the current state; a spec that
 		// failed to parse is tried again on every call.
@@ -252,13 +252,13 @@ public sealed class CharmAmbience
 	// Painted BEHIND the figure.
 	public void DrawBehind(DrawingContext dc, Rect art, double turn)
 	{
-		if (spec?.Rays is not { } ry) return;
+		if (spec?.Rays is not { } rays) return;
 		var t = Puff.Now;
-		var c = FxData.Point(ry, "at", 0.5, 0.5);
-		var r = FxData.F(ry, "r", 0.45) * art.Width;
-		var n = (int)FxData.F(ry, "n", 12);
-		var col = FxData.Color(ry, "color", 0xFFD278u);
-		var ang = t * FxData.F(ry, "speed", 0.15);
+		var c = FxData.Point(rays, "at", 0.5, 0.5);
+		var r = FxData.F(rays, "r", 0.45) * art.Width;
+		var n = (int)FxData.F(rays, "n", 12);
+		var col = FxData.Color(rays, "color", 0xFFD278u);
+		var ang = t * FxData.F(rays, "speed", 0.15);
 		var cx = Bx(art, c[0], turn);
 		var cy = By(art, c[1]);
 		for (var i = 0; i < n; i++)
@@ -382,10 +382,10 @@ public sealed class CharmAmbience
 		{
 			var lit = RelightAt(i);
 			var w = art.Width;
-			var bang = System.Math.Max(0, 1 - ritualTime / 1.4) * dead;
-			Puff.Draw(dc, x, baseY - 1, w * 0.018, 0xFF7828u, bang);
-			const double droplets = 26;
-			for (var j = 0; j < droplets; j++)
+			var glow = System.Math.Max(0, 1 - ritualTime / 1.4) * dead;
+			Puff.Draw(dc, x, baseY - 1, w * 0.018, 0xFF7828u, glow);
+			const double puffs = 26;
+			for (var j = 0; j < puffs; j++)
 			{
 				var age = j * 0.07;                       // fixed stagger
 				// Smoke puffs stop being added at 2.4 s or at the relight time, whichever is
@@ -518,11 +518,11 @@ public sealed class CharmAmbience
 		var x = Bx(art, s[0], turn);
 		var yTop = By(art, s[1]);
 		var yBottom = By(art, s[2]);
-		const double twist = 0.32;
+		const double fall = 0.32;
 		// About 27 grains are in flight at once, each a time slot of 0.012 s falling for 0.32 s.
-		for (var n = (long)System.Math.Ceiling((t - twist) / 0.012); n * 0.012 <= t; n++)
+		for (var n = (long)System.Math.Ceiling((t - fall) / 0.012); n * 0.012 <= t; n++)
 		{
-			var age = (t - n * 0.012) / twist;
+			var age = (t - n * 0.012) / fall;
 			Puff.Draw(dc, x + (Puff.Noise(n, 3) - 0.5) * 0.008 * w * (0.3 + age), yTop + (yBottom - yTop) * age * age,
 				0.007 * w, spec.SandColor, 0.95);
 		}
@@ -550,8 +550,8 @@ public sealed class CharmAmbience
 			Puff.Draw(dc, x + max * f, y, (0.01 + 0.025 * f) * w, 0xFFFFFFu, 0.5 * (1 - f) * System.Math.Abs(sweep));
 		}
 		// The bulb flares when the beam faces the front
-		var truth = System.Math.Pow(System.Math.Max(0, dir), 6);
-		Puff.Draw(dc, x, y, (0.06 + 0.1 * truth) * w, 0xFFF6CDu, 0.4 + 0.5 * truth);
+		var flare = System.Math.Pow(System.Math.Max(0, dir), 6);
+		Puff.Draw(dc, x, y, (0.06 + 0.1 * flare) * w, 0xFFF6CDu, 0.4 + 0.5 * flare);
 	}
 
 	// A burner: a short, fierce flame, lit by a tap.
