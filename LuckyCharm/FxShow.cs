@@ -47,8 +47,8 @@ public sealed class FxShow
     public Action<double, double, double, double, bool> Kick = (_, _, _, _, _) => { };
 
     readonly FxSounds sounds;
-    readonly List<P> ps = new();
-    readonly List<Ev> events = new();
+    readonly List<Particle> particles = new();
+    readonly List<ShowEvent> events = new();
     /// <summary>
     /// t is the show clock in seconds, and prevT is its value before the current tick. At()
     /// compares the two so that each event fires on exactly one tick.
@@ -102,7 +102,7 @@ public sealed class FxShow
 
         Active = true;
         t = prevT = 0;
-        ps.Clear();
+        particles.Clear();
         // Paired with the Unloop in Step, which runs on the tick that crosses fuse[4].
         if (fuse is not null) sounds.Loop("fizz", 0.55);    // it crackles until the fuse has burnt down
         return true;
@@ -112,7 +112,7 @@ public sealed class FxShow
     {
         if (list is not { ValueKind: JsonValueKind.Array } a) return;
         foreach (var e in a.EnumerateArray())
-            if (e.ValueKind == JsonValueKind.Object) events.Add(new Ev(e));
+            if (e.ValueKind == JsonValueKind.Object) events.Add(new ShowEvent(e));
     }
 
     public void Stop()
@@ -120,7 +120,7 @@ public sealed class FxShow
         // Stopping also ends every looping sound, including a fizz or a "loop" event that was
         // never unlooped.
         Active = false;
-        ps.Clear();
+        particles.Clear();
         sounds.StopLoops();
     }
 
@@ -152,16 +152,16 @@ public sealed class FxShow
         foreach (var e in events) Run(e);
 
         // Carry the particles along, and let the short lived ones go.
-        var fresh = new List<P>();
+        var fresh = new List<Particle>();
         // Walks backwards so RemoveAt does not shift the items still to be visited. New particles
         // go into fresh and join only after the loop.
-        for (int i = ps.Count - 1; i >= 0; i--)
+        for (int i = particles.Count - 1; i >= 0; i--)
         {
-            var p = ps[i];
+            var p = particles[i];
             p.Age += dt;
             // A star that dies is replaced by its burst or fade flash. It is checked before
             // moving, so it ends where it last stood.
-            if (p.Age >= p.Life) { if (p.Kind == Kind.Star) StarEnds(p); ps.RemoveAt(i); continue; }
+            if (p.Age >= p.Life) { if (p.Kind == Kind.Star) StarEnds(p); particles.RemoveAt(i); continue; }
 
             // Exponential drag does not depend on frame rate. For example, drag 2 over 0.05 s
             // keeps e^-0.1 ≈ 90% of the speed.
@@ -195,10 +195,10 @@ public sealed class FxShow
             }
         }
         // New sparks obey the same cap as Add. Any beyond 1400 live particles are dropped.
-        foreach (var p in fresh) if (ps.Count < Cap) ps.Add(p);
+        foreach (var p in fresh) if (particles.Count < Cap) particles.Add(p);
 
         // The show is over once its time has run and the particles are gone.
-        if (t >= end && ps.Count == 0) Stop();
+        if (t >= end && particles.Count == 0) Stop();
     }
 
     /// <summary>
@@ -206,26 +206,26 @@ public sealed class FxShow
     /// </summary>
     const int Cap = 1400;
 
-    static P Make(Kind kind, double x, double y, double vx, double vy, double life, double size, uint c,
+    static Particle Make(Kind kind, double x, double y, double vx, double vy, double life, double size, uint c,
                   double drag, double grav)
-        => new P { X = x, Y = y, Vx = vx, Vy = vy, Life = life, Size = size, Color = c, Drag = drag, Grav = grav, Kind = kind };
+        => new Particle { X = x, Y = y, Vx = vx, Vy = vy, Life = life, Size = size, Color = c, Drag = drag, Grav = grav, Kind = kind };
 
     /// <summary>
     /// Returns null when the cap is reached, so callers that set fields on the result must check
     /// for null.
     /// </summary>
-    P? Add(Kind kind, double x, double y, double vx, double vy, double life, double size, uint c,
+    Particle? Add(Kind kind, double x, double y, double vx, double vy, double life, double size, uint c,
            double drag, double grav)
     {
-        if (ps.Count >= Cap) return null;
+        if (particles.Count >= Cap) return null;
         var p = Make(kind, x, y, vx, vy, life, size, c, drag, grav);
-        ps.Add(p);
+        particles.Add(p);
         return p;
     }
 
     // --- Events -------------------------------------------------------------------
 
-    void Run(Ev e)
+    void Run(ShowEvent e)
     {
         switch (e.Type)
         {
@@ -316,7 +316,7 @@ public sealed class FxShow
 
     /// <summary>Where an event fires: a charm point with an optional nudge (in dips, like every other point in
     /// a show script).</summary>
-    Point? Where(Ev e)
+    Point? Where(ShowEvent e)
     {
         // No "at", or fewer than two numbers, means the event draws nothing.
         if (e.At is not { Length: >= 2 } a) return null;
@@ -352,7 +352,7 @@ public sealed class FxShow
     }
 
     /// <summary>Particles streaming from points on the art for a while.</summary>
-    void Emit(Ev e)
+    void Emit(ShowEvent e)
     {
         double a = Envelope(e.Env);
         if (a <= 0) return;
@@ -456,7 +456,7 @@ public sealed class FxShow
     }
 
     /// <summary>Along a path of points, strung together: a fire that runs down the lines of the art.</summary>
-    void Burn(Ev e)
+    void Burn(ShowEvent e)
     {
         for (int i = 0; i < e.Paths.Length; i++)
         {
@@ -487,7 +487,7 @@ public sealed class FxShow
 
     /// <summary>How far along one path the fire has got by now, from 0 (not started, each path later by the
     /// stagger) to 1 (burnt through).</summary>
-    double Burnt(Ev e, int i)
+    double Burnt(ShowEvent e, int i)
     {
         // Path i starts Stagger seconds after path i - 1. With T0 1, stagger 0.5 and dur 4, path 2
         // starts at 2 and is half burnt at t 4.
@@ -496,7 +496,7 @@ public sealed class FxShow
     }
 
     /// <summary>A flame held to the art: a steady light that wavers, at a point.</summary>
-    void Hold(Ev e)
+    void Hold(ShowEvent e)
     {
         double a = Envelope(e.Env);
         if (a <= 0 || e.At is not { Length: >= 2 } p) return;
@@ -508,7 +508,7 @@ public sealed class FxShow
         Glow(f.X, f.Y, e.R * a * flicker, dt * 1.5, e.Col);   // no spurt of white at its heart: it is just fire
     }
 
-    void Thrust(Ev e)
+    void Thrust(ShowEvent e)
     {
         double a = Envelope(e.Env);
         if (a <= 0) return;
@@ -521,7 +521,7 @@ public sealed class FxShow
     }
 
     /// <summary>A star shot up from a point; when it ends it bursts in its burst colour, or fades.</summary>
-    void Comet(Ev e)
+    void Comet(ShowEvent e)
     {
         if (e.At is not { Length: >= 2 } p) return;
         // Either aimed to reach a height (as far as the room above allows), or launched at a set upward speed.
@@ -535,7 +535,7 @@ public sealed class FxShow
         if (s is not null) s.Extra = e.Burst;
     }
 
-    void Blast(Ev e, Point p)
+    void Blast(ShowEvent e, Point p)
     {
         sounds.Play("bang", 1.0, e.Power > 1 ? 0.9 : 1.0);
         // Blast figures are fixed in dips and multiplied by Power. Glow and Ring apply k on top of
@@ -567,7 +567,7 @@ public sealed class FxShow
         Smoke(p.X, p.Y, 2, 25, 12 * power, 1.3, 22);
     }
 
-    void Bits(Ev e, Point p)
+    void Bits(ShowEvent e, Point p)
     {
         var cs = e.Colors ?? Paper;
 
@@ -594,7 +594,7 @@ public sealed class FxShow
             }
     }
 
-    // MARK: Particle makers
+    // Particle makers
 
     void Spray(double x, double y, int n, double dirDeg, double spreadDeg,
                double vMin, double vMax, double lifeMin, double lifeMax, double width,
@@ -663,12 +663,12 @@ public sealed class FxShow
         Smoke(p.X, p.Y, n, 12, radius, life, rise);
     }
 
-    // MARK: What a star does when it ends
+    // What a star does when it ends
     //
     // Extra 0 fades out with a small white flash;
     // any other value is the colour it bursts in.
 
-    void StarEnds(P p)
+    void StarEnds(Particle p)
     {
         // p.Size is already in pixels, and Glow multiplies by k again, so dividing by k first
         // keeps the flash at 1.6 times the star's size.
@@ -681,7 +681,7 @@ public sealed class FxShow
         sounds.Play("burst", 0.55, Puff.R(0.9, 1.2));
     }
 
-    // MARK: How high can it go right now
+    // How high can it go right now
 
     /// <summary>The upward speed that carries it want dips high (capped by the room above it), and how long
     /// it climbs.</summary>
@@ -695,7 +695,7 @@ public sealed class FxShow
 
         // Per-step drag and gravity match Step at a fixed 1/120 s. The search covers launch speeds
         // from 0 to 4000 dips a second.
-        double g = gravity * k, decay = Math.Exp(-drag / 120.0), thrust = 0, lo = 0, hi = 4000 * k;
+        double g = gravity * k, decay = Math.Exp(-drag / 120.0), climbTime = 0, lo = 0, hi = 4000 * k;
         // After 18 halvings the range is narrowed to about 4000 / 2^18, roughly 0.015 dips a
         // second.
         for (int i = 0; i < 18; i++)                           // bisect on how hard to kick
@@ -705,18 +705,18 @@ public sealed class FxShow
             while (v > 0 && secs < 4)                          // its climb, simulated at 120 steps a second
             { v = v * decay - g / 120.0; climb += v / 120.0; secs += 1.0 / 120.0; }
             // The upper bound always reaches the height, so its climb time is what is reported.
-            if (climb < height) lo = up; else { hi = up; thrust = secs; }
+            if (climb < height) lo = up; else { hi = up; climbTime = secs; }
         }
         // Returned in dips a second, with at least 0.2 s of life, so a low or capped shot still
         // shows.
-        return (hi / k, Math.Max(0.2, thrust));                // and how long it climbs
+        return (hi / k, Math.Max(0.2, climbTime));                // and how long it climbs
     }
 
     /// <summary>How far up it can get here: the fraction of its launch speed that carries it all the way.</summary>
     double ReachOf(double fx, double fy, double fullSpeed, double gravity, double drag)
         => Math.Min(1, Aim(fx, fy, 10000, gravity, drag).VyUp / fullSpeed);
 
-    // MARK: Burning fuses
+    // Burning fuses
 
     void BurnFuse(double[] f)
     {
@@ -735,7 +735,7 @@ public sealed class FxShow
         SmokeOn(x, y, 7, 5, 0.9, 22);
     }
 
-    // MARK: Drawing
+    // Drawing
 
     /// <summary>Draw the show over whatever the charm wears: the char, the smoke, the lights, the sparks and bits,
     /// and the stars.</summary>
@@ -748,7 +748,7 @@ public sealed class FxShow
         DrawBurnt(dc);
 
         // Smoke first, widening as it ages; grey smoke is fainter than coloured smoke.
-        foreach (var p in ps)
+        foreach (var p in particles)
         {
             if (p.Kind != Kind.Smoke) continue;
             double f = p.Age / p.Life;
@@ -756,13 +756,13 @@ public sealed class FxShow
                       p.Color, (p.Color == Grey ? 0.5 : 0.8) * Math.Min(1, p.Age / 0.12) * (1 - f) * (1 - f));
         }
 
-        foreach (var p in ps)
+        foreach (var p in particles)
             if (p.Kind == Kind.Glow) Puff.Draw(dc, p.X, p.Y, p.Size, p.Color, 1 - p.Age / p.Life);
 
         // A spark is a short streak behind it that fades as it ages.
-        for (int i = 0; i < ps.Count; i++)
+        for (int i = 0; i < particles.Count; i++)
         {
-            var p = ps[i];
+            var p = particles[i];
             double f = p.Age / p.Life;
             if (p.Kind == Kind.Spark)
             {
@@ -780,7 +780,7 @@ public sealed class FxShow
         }
 
         // The star: its own colour, and white at the heart; one that only fades dims as it goes.
-        foreach (var p in ps)
+        foreach (var p in particles)
         {
             if (p.Kind != Kind.Star) continue;
             // A star that will burst stays at full brightness until the burst. A star that only
@@ -819,15 +819,15 @@ public sealed class FxShow
                 {
                     double want = Burnt(e, i);
                     if (want <= 0) continue;
-                    var (X0, Y0) = PointOn(e.Paths[i], 0);
-                    var q = ArtPoint(X0, Y0);
+                    var (x0, y0) = PointOn(e.Paths[i], 0);
+                    var q = ArtPoint(x0, y0);
                     // Three segments for each point of the path, so the char follows curves in the
                     // path closely.
                     int steps = Math.Max(1, e.Paths[i].Length / 2 * 3);
                     for (int s = 1; s <= steps; s++)
                     {
-                        var (X1, Y1) = PointOn(e.Paths[i], want * s / steps);
-                        var r = ArtPoint(X1, Y1);
+                        var (x1, y1) = PointOn(e.Paths[i], want * s / steps);
+                        var r = ArtPoint(x1, y1);
                         Puff.Line(dc, Char, 0.92, e.CharWidth * k, q.X, q.Y, r.X, r.Y);
                         q = r;
                     }
@@ -848,11 +848,11 @@ public sealed class FxShow
     static readonly uint[] Sparkler = { 0xFFC85A, 0xFFF4DC, 0xFFC85A, 0xFFE45A };
     static readonly uint[] Paper    = { 0xD8322E, 0xD8322E, 0xB01E1E, 0xF2D7A0 };
 
-    // MARK: A particle
+    // A particle
 
     enum Kind { Spark, Smoke, Glow, Star, Bit }
 
-    sealed class P
+    sealed class Particle
     {
         public double X, Y, Vx, Vy, Age, Life, Size, Drag, Grav;
         public Kind Kind;
@@ -860,9 +860,9 @@ public sealed class FxShow
         public uint Extra;
     }
 
-    // MARK: An event, read from the JSON
+    // An event, read from the JSON
 
-    sealed class Ev
+    sealed class ShowEvent
     {
         public readonly string Type;
         public readonly double T, T0, T1;
@@ -894,7 +894,7 @@ public sealed class FxShow
         /// </summary>
         public double ReachNow = -1;             // how far up it can get here (room-dependent: found once, against the art)
 
-        public Ev(JsonElement o)
+        public ShowEvent(JsonElement o)
         {
             Type = FxData.Str(o, "do") ?? "";
             T = FxData.F(o, "t", 0);
