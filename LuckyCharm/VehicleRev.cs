@@ -16,7 +16,7 @@ namespace LuckyCharm
     {
         public sealed record Vehicle(string Engine, double[] Exhaust, double[][] Lights);
 
-        private sealed class S
+        private sealed class SmokePuff
         {
             public double X;
             public double Y;
@@ -49,7 +49,7 @@ namespace LuckyCharm
 
         private const double Length = 2.9;
 
-        private readonly List<S> smoke = new();
+        private readonly List<SmokePuff> smoke = new();
         private double t = -1;
         private double rpm;
         private double debt;
@@ -133,7 +133,7 @@ namespace LuckyCharm
                         {
                             double angle = (ex[2] + (Puff.R() - 0.5) * 30) * Math.PI / 180;
                             double speed = (0.25 + 0.9 * rpm) * w * Puff.R(0.7, 1.3);
-                            smoke.Add(new S
+                            smoke.Add(new SmokePuff
                             {
                                 Vx = Math.Cos(angle) * speed,
                                 Vy = Math.Sin(angle) * speed,
@@ -153,7 +153,7 @@ namespace LuckyCharm
 
             for (int i = smoke.Count - 1; i >= 0; i--)
             {
-                S s = smoke[i];
+                SmokePuff s = smoke[i];
                 s.Age += dt;
                 if (s.Age >= s.Life)
                 {
@@ -203,7 +203,7 @@ namespace LuckyCharm
             double ox = V.Exhaust != null ? (art.X + w * V.Exhaust[0]) * turn : 0;
             double oy = V.Exhaust != null ? art.Y + h * V.Exhaust[1] : 0;
 
-            foreach (S s in smoke)
+            foreach (SmokePuff s in smoke)
             {
                 double age = s.Age / s.Life;
                 Puff.Draw(dc, ox + s.X * turn, oy + s.Y, (0.03 + 0.13 * age) * w, colour,
