@@ -9,7 +9,7 @@ public sealed class Model
     public static readonly string DirectoryPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LuckyCharm");
 
     /// What should be wearing.
-    public Design Design { get; private set; } = new Design("nazar", "#b39866", 148, 248, "", "🍀");
+    public Design Design { get; private set; } = new Design();
     /// The full catalogue, as downloaded.
     public List<CharmDefinition> Catalog => LuckyCharm.Catalog.Current.charms;
 
@@ -28,7 +28,7 @@ public sealed class Model
 
     public List<Preset> Presets { get; private set; } = [];
 
-    /// How far up the wrist it rests.
+    /// Where along the screen the thread hangs, as a fraction of its width.
     public double Anchor { get; set; } = 0.76;
 
     public bool Visible { get; set; } = true;
@@ -55,7 +55,7 @@ public sealed class Model
             var store = JsonSerializer.Deserialize<Saved>(File.ReadAllText(Path.Combine(DirectoryPath, "settings.json")));
             if (store is not null)
             {
-                Design = Sanitize(store.Design ?? new Design("nazar", "#b39866", 148, 248, "", "🍀"));
+                Design = Sanitize(store.Design ?? new Design());
                 // Take(3) matches the limit in SavePreset, so a hand-edited file can't hold more
                 // presets than the app allows.
                 Presets = (store.Presets ?? []).Where(p => p is not null && p.Design is not null).Take(3).Select(p => p with { Design = Sanitize(p.Design) }).ToList();
@@ -85,7 +85,7 @@ public sealed class Model
     // --- the drop ---
     // A months-old upgrade isn't news; "new!" says come and see, so it stands
     // down after a fortnight.
-    private static readonly long fresh = 14L * 24 * 3600 * 1000;
+    private static readonly long NewFor = 14L * 24 * 3600 * 1000;
 
     /// The drop id last acknowledged.
     public string? DropSeen { get; private set; }
@@ -115,7 +115,7 @@ public sealed class Model
     /// (1,209,600,000 ms), minus those already opened.
     /// </summary>
     public HashSet<string> NewCharms() => LuckyCharm.Catalog.Current.drop is { } d && !DropUnseen
-        && DropSeenAt is var t && t > 0 && DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() <= t + fresh
+        && DropSeenAt is var t && t > 0 && DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() <= t + NewFor
             ? [.. d.charms.Except(DropOpened)]
             : [];
 
@@ -174,8 +174,7 @@ public sealed class Model
     {
         if (Undo is null)
             return;
-        var back = Undo;
-        Edit(back);
+        Edit(Undo);
         // Edit has just stored the design being undone as the new Undo; clearing it keeps undo to
         // one step, so a second UndoLast does nothing instead of swapping back.
         Undo = null;
