@@ -572,9 +572,9 @@ public sealed class App : Application
         desktop?.Dispose();
         // Hotkeys are unregistered with the same window handle and ids 1 and 2 that were used in
         // SourceInitialized.
-        var helper = new WindowInteropHelper(shell).Handle;
-        Native.UnregisterHotKey(helper, 1);
-        Native.UnregisterHotKey(helper, 2);
+        var handle = new WindowInteropHelper(shell).Handle;
+        Native.UnregisterHotKey(handle, 1);
+        Native.UnregisterHotKey(handle, 2);
         base.OnExit(e);
     }
 
@@ -601,7 +601,7 @@ public sealed class App : Application
         // index i + 2. openDrawer and SelectionChanged both depend on this offset.
         list.Items.Add(new ListBoxItem { Content = brand, IsEnabled = false, Focusable = false });
         ScrollViewer.SetHorizontalScrollBarVisibility(list, ScrollBarVisibility.Disabled);
-        void header(string text)
+        void Header(string text)
         {
             var label = Flyout.Label(text.ToUpperInvariant(), 11, Flyout.Muted);
             label.FontWeight = FontWeights.SemiBold;
@@ -611,7 +611,7 @@ public sealed class App : Application
                 Padding = new Thickness(10, 16, 0, 4)
             });
         }
-        void item(string label, string icon, Func<FrameworkElement> build, UIElement? badge = null)
+        void Item(string label, string icon, Func<FrameworkElement> build, UIElement? badge = null)
         {
             // Each page is built on first arrival and kept in this closure, so switching back
             // keeps its state.
@@ -640,31 +640,31 @@ public sealed class App : Application
         }
         var drawers = Catalog.Drawers;
         var badges = new Dictionary<string, FrameworkElement>();
-        header("Collection");
+        Header("Collection");
         foreach (var (id, label) in drawers)
         {
             var badge = NewBadge();
             badges[id] = badge;
-            // Every drawer gets a badge, so Redot can show or hide any of them without a null
+            // Every drawer gets a badge, so ShowNew can show or hide any of them without a null
             // check.
-            item(label, DrawerIcons.GetValueOrDefault(id, "\uE734"), () => Drawer(id), badge);
+            Item(label, DrawerIcons.GetValueOrDefault(id, "\uE734"), () => Drawer(id), badge);
         }
-        void Redot()
+        void ShowNew()
         {
             var fresh = model.NewDrawers();
             foreach (var (id, mark) in badges) mark.Visibility = fresh.Contains(id) ? Visibility.Visible : Visibility.Collapsed;
         }
-        Redot();
-        model.DropChanged += Redot; // day rolled over while the window was open
+        ShowNew();
+        model.DropChanged += ShowNew;
         // An unknown id makes FindIndex return -1. It is clamped to 0, which opens the first
         // drawer.
         openDrawer = id => list.SelectedIndex = 2 + Math.Max(0, drawers.FindIndex(d => d.id == id));
 
-        header("Make it yours");
-        item("Studio", "\uE790", Studio);
+        Header("Make it yours");
+        Item("Studio", "\uE790", Studio);
         var accountSlot = new ContentControl();
         var accountPage = Account();
-        item("Settings", "\uE713", () => Settings(accountSlot));
+        Item("Settings", "\uE713", () => Settings(accountSlot));
         var welcome = Welcome();
         // The welcome grid's only ContentControl is the slot where the account panel goes while
         // signed out.
@@ -980,7 +980,7 @@ public sealed class App : Application
 
         var wrap = new WrapPanel { Margin = new Thickness(16) };
         var marks = new Dictionary<string, FrameworkElement>();
-        void showNew() { var fresh = model.NewCharms(); foreach (var (id, mark) in marks) mark.Visibility = fresh.Contains(id) ? Visibility.Visible : Visibility.Collapsed; }
+        void ShowNew() { var fresh = model.NewCharms(); foreach (var (id, mark) in marks) mark.Visibility = fresh.Contains(id) ? Visibility.Visible : Visibility.Collapsed; }
         foreach (var c in charms)
         {
             var tile = new StackPanel();
@@ -1053,9 +1053,9 @@ public sealed class App : Application
         // Edits from any page, including the tray and hotkeys, update this drawer's buttons and
         // selection marks.
         model.Changed += () => Show();
-        model.DropChanged += showNew;
+        model.DropChanged += ShowNew;
         Show();
-        showNew();
+        ShowNew();
 
         grid.Children.Add(new ScrollViewer { Content = wrap, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Background = Flyout.Cream });
         grid.Children.Add(border);
