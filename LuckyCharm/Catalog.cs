@@ -103,16 +103,16 @@ public static class Catalog
     {
         if (charm.assetName == null) return null;
 
-        var saved = System.IO.Path.Combine(AppContext.BaseDirectory, "Charms", charm.assetName + ".png");
+        var saved = Path.Combine(AppContext.BaseDirectory, "Charms", charm.assetName + ".png");
         // Art shipped beside the program is used before any download.
-        if (System.IO.File.Exists(saved)) return saved;
+        if (File.Exists(saved)) return saved;
 
         if (charm.art != null) return Local("art", "Charms", charm.art, charm.assetName);
 
         return null;
     }
 
-    static int? webpAlpha;
+    static bool? webpAlpha;
 
     public static string? Sound(string name) =>
         Current.sounds is { } names && names.TryGetValue(name, out var art)
@@ -204,10 +204,10 @@ public static class Catalog
         if (!webpAlpha.HasValue)
         {
             // A file that cannot be read is kept.
-            try { webpAlpha = Decodes(File.ReadAllBytes(file)) ? 1 : 0; }
+            try { webpAlpha = Decodes(File.ReadAllBytes(file)); }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return true; }
         }
-        return webpAlpha == 1;
+        return webpAlpha == true;
     }
 
     static bool Decodes(byte[] bytes)

@@ -62,7 +62,7 @@ static class Puff
             // Each channel is interpolated linearly; k is not clamped, so k outside [0, 1] can
             // leave the byte range. With a = 0x000000, b = 0x0000FF and k = 0.5 the blue channel
             // is 128.
-            return (uint)Math.Round((a >> s & 0xFF) + ((double)(b >> s & 0xFF) - (double)(a >> s & 0xFF)) * k);
+            return (uint)Math.Round((a >> s & 0xFF) + ((double)(b >> s & 0xFF) - (a >> s & 0xFF)) * k);
         }
         return Ch(16) << 16 | Ch(8) << 8 | Ch(0);
     }
