@@ -1,6 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 namespace LuckyCharm
 {
     /// <summary>
@@ -9,10 +6,10 @@ namespace LuckyCharm
     /// </summary>
     public record Design(
         string Charm = "nazar", string Cord = "#b39866",
-        double Size = 148d, double Length = 248d,
+        double Size = 148, double Length = 248,
         string Tag = "",
         string Emoji = "🍀", string Photo = null,
-        string Shape = "round", double Zoom = 1d,
+        string Shape = "round", double Zoom = 1,
         double CropX = 0.5, double CropY = 0.5,
         string CordStyle = "silk"
     );
