@@ -20,7 +20,7 @@ public sealed class CharmVisual : FrameworkElement
     public string? Showing;
 
     /// The design being drawn, with `Showing` swapped in as the charm when set.
-    Design D => Showing != null ? model.Design with { Charm = Showing } : model.Design;
+    Design Drawn => Showing != null ? model.Design with { Charm = Showing } : model.Design;
 
     /// Preview mode: hangs from the middle of the frame and runs its own ticker.
     public bool Preview;
@@ -48,7 +48,7 @@ public sealed class CharmVisual : FrameworkElement
     }
 
     public Point Center => new(Physics.Center.X, Physics.Center.Y);
-    public CharmDefinition Charm => model.Catalog.First(c => c.id == D.Charm);
+    public CharmDefinition Charm => model.Catalog.First(c => c.id == Drawn.Charm);
     readonly Dictionary<string, BitmapSource> images = [];
 
     (double width, double height, string? charm) hungFor;
@@ -60,7 +60,7 @@ public sealed class CharmVisual : FrameworkElement
         // with a zero size.
         if (ActualWidth < 10 || ActualHeight < 10) return;        // not laid out yet
 
-        var design = D; var charm = Charm;
+        var design = Drawn; var charm = Charm;
 
         // Preview mode hangs the charm from the middle of the frame.
         var hung = (ActualWidth, ActualHeight, Preview ? charm.id : null);
@@ -147,7 +147,7 @@ public sealed class CharmVisual : FrameworkElement
             image.PixelWidth * scale, image.PixelHeight * scale);
         // Catalog art is moved so its hook column lines up with the thread. Photos and emoji are
         // centred art and stay put.
-        if (D.Charm != "photo" && D.Charm != "emoji")
+        if (Drawn.Charm != "photo" && Drawn.Charm != "emoji")
             artRect.X += (0.5 - Depth.HookX(image)) * artRect.Width;
         return artRect;
     }
@@ -191,7 +191,7 @@ public sealed class CharmVisual : FrameworkElement
 
     BitmapSource? Image()
     {
-        var design = D;
+        var design = Drawn;
         var d = Charm;
         if (design.Charm == "emoji") return Emoji(design.Emoji);
 
@@ -306,7 +306,7 @@ public sealed class CharmVisual : FrameworkElement
             path.Segments.Add(new BezierSegment(curve[0], curve[1], curve[2], true));
         }
         var rope = new PathGeometry([path]);
-        var design = D;
+        var design = Drawn;
 
         if (Catalog.Cord(design.CordStyle) is { } beads)
         {
@@ -445,7 +445,7 @@ public sealed class CharmVisual : FrameworkElement
     /// The thread and the charm are one image, carried by the same motion.
     public void Draw(DrawingContext dc)
     {
-        var design = D;
+        var design = Drawn;
         DrawRope(dc);
         var image = Image();
         // Once the art is missing, the next successful draw knows to play the drop-in.
